@@ -214,7 +214,7 @@ namespace TelsaTra.Mp007.Events
                 }
 
                 // Si on est a la fin du fichier on s'arrete
-                if (spyEvent is Mp007SpyControlEvent && spyEvent.Get<Mp007SpyControlEvent>().Type == EMp007ControlType.Mp007SpyEof)
+                if (spyEvent is Mp007SpyControlEvent && spyEvent.Get<Mp007SpyControlEvent>().Type == EMp007ControlType.EndOfFile)
                     IsEndOfFile = true;
 
                 if (spyEvent is Mp007SpyCharacterEvent)

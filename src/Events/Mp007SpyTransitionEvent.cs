@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using TelsaTra.Mp007.Enums;
-using TelsaTra.Mp007.Generics;
 
 namespace TelsaTra.Mp007.Events
 {

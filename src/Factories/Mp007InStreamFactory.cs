@@ -76,7 +76,7 @@ namespace TelsaTra.Mp007.Factories
       }
 
       // If it's a falling emd, add the falling event
-      if (eventBlock[eventBlock.Count - 1] is Mp007SpyControlEvent && eventBlock[eventBlock.Count - 1].Get<Mp007SpyControlEvent>().Type == EMp007FrameTypeEvent.ControlFallingEmd)
+      if (eventBlock[eventBlock.Count - 1] is Mp007SpyControlEvent && eventBlock[eventBlock.Count - 1].Get<Mp007SpyControlEvent>().Type == EMp007ControlType.ControlFallingEmd)
       {
         // Contact card => add end char event
         if (_eventContactFound)
@@ -119,10 +119,10 @@ namespace TelsaTra.Mp007.Factories
       // the output.
       switch (spyEvent.Get<Mp007SpyStartEndFrameEvent>().Type)
       {
-        case EMp007StartEndFrameEvent.StartAnalog:
+        case EMp007StartEndFrameType.StartAnalog:
           break;
 
-        case EMp007StartEndFrameEvent.EndAnalog:
+        case EMp007StartEndFrameType.EndAnalog:
           break;
       }
 
@@ -156,7 +156,7 @@ namespace TelsaTra.Mp007.Factories
         return null;
 
       // Any interface other than ISO is treated as SWP.
-      return spyEventWithHeader.Interface == EMp007ContactInterface.IsoInterface ? PerformIsoEvents(spyEvent.Get<Mp007ContactSpyFrameEvent>()) : PerformSwpEvents(spyEvent.Get<Mp007ContactSpyFrameEvent>());
+      return spyEventWithHeader.Interface == EMp007ContactInterface.Iso ? PerformIsoEvents(spyEvent.Get<Mp007ContactSpyFrameEvent>()) : PerformSwpEvents(spyEvent.Get<Mp007ContactSpyFrameEvent>());
     }
 
     private List<byte> PerformSwpEvents(Mp007ContactSpyFrameEvent spyEvent)
@@ -178,7 +178,7 @@ namespace TelsaTra.Mp007.Factories
     {
       List<byte> retVal = new List<byte>();
 
-      if (spyEvent.Sender == EMp007ContactIoDir.OutputOfLogics)
+      if (spyEvent.Sender == EMp007EventSender.OutputOfLogics)
       {
         // Start
         retVal.Add(12);
@@ -231,7 +231,7 @@ namespace TelsaTra.Mp007.Factories
       
       List<byte> retVal = new List<byte>();
 
-      if (spyEvent.Sender == EMp007ContactIoDir.OutputOfLogics)
+      if (spyEvent.Sender == EMp007EventSender.OutputOfLogics)
       {
         // Start
         retVal.Add(10);
@@ -285,7 +285,7 @@ namespace TelsaTra.Mp007.Factories
         case EMp007SwpTransitionName.Eof:
           List<byte> data =  new List<byte>();
 
-          if (mp007SwpSpyTransitionEvent.Sender == EMp007ContactIoDir.OutputOfLogics)
+          if (mp007SwpSpyTransitionEvent.Sender == EMp007EventSender.OutputOfLogics)
           {
             data.Add(52);
             data.Add(144);
@@ -305,7 +305,7 @@ namespace TelsaTra.Mp007.Factories
         case EMp007SwpTransitionName.Sof:
           List<byte> sofdata = new List<byte>();
 
-          if (mp007SwpSpyTransitionEvent.Sender == EMp007ContactIoDir.OutputOfLogics)
+          if (mp007SwpSpyTransitionEvent.Sender == EMp007EventSender.OutputOfLogics)
           {
             sofdata.Add(48);
             sofdata.Add(144);
@@ -594,7 +594,7 @@ namespace TelsaTra.Mp007.Factories
       {
         case EMp007FrameType.AType:
           {
-            if (spyEvent.Sender == EMp007SenderType.PcdToPicc)
+            if (spyEvent.Sender == EMp007EventSender.PcdToPicc)
             {
               // Start
               retVal.Add(0);
@@ -639,7 +639,7 @@ namespace TelsaTra.Mp007.Factories
 
         case EMp007FrameType.BType:
           {
-            if (spyEvent.Sender == EMp007SenderType.PcdToPicc)
+            if (spyEvent.Sender == EMp007EventSender.PcdToPicc)
             {
               // Start
               retVal.Add(2);
@@ -683,7 +683,7 @@ namespace TelsaTra.Mp007.Factories
 
         case EMp007FrameType.Vicinity:
           {
-            if (spyEvent.Sender == EMp007SenderType.PcdToPicc)
+            if (spyEvent.Sender == EMp007EventSender.PcdToPicc)
             {
               // Start
               retVal.Add(6);
@@ -729,7 +729,7 @@ namespace TelsaTra.Mp007.Factories
 
         case EMp007FrameType.Felica:
           {
-            if (spyEvent.Sender == EMp007SenderType.PcdToPicc)
+            if (spyEvent.Sender == EMp007EventSender.PcdToPicc)
             {
               // Start
               retVal.Add(4);
@@ -814,7 +814,7 @@ namespace TelsaTra.Mp007.Factories
               }
             case EMp007FrameType.BType:
               {
-                if (spyEvent.Sender == EMp007SenderType.PcdToPicc)
+                if (spyEvent.Sender == EMp007EventSender.PcdToPicc)
                 {
                   // Start
                   sofdata.Add(40);
@@ -878,7 +878,7 @@ namespace TelsaTra.Mp007.Factories
               }
             case EMp007FrameType.BType:
               {
-                if (spyEvent.Sender == EMp007SenderType.PcdToPicc)
+                if (spyEvent.Sender == EMp007EventSender.PcdToPicc)
                 {
                   // Start
                   eofdata.Add(4);
@@ -982,7 +982,7 @@ namespace TelsaTra.Mp007.Factories
 
           // PCD-to-PICC uses 10 (on) and 11 (off), and the other direction uses 12 and 13. Both
           // use 16 as the second byte.
-          if (spyEvent.Sender == EMp007SenderType.PcdToPicc)
+          if (spyEvent.Sender == EMp007EventSender.PcdToPicc)
           {
             mp007ModulationData.Add(10);
           }
@@ -1002,7 +1002,7 @@ namespace TelsaTra.Mp007.Factories
         case EMp007TransitionName.ModulationOff:
           List<byte> mp007ModulationDataOff = new List<byte>();
 
-          if (spyEvent.Sender == EMp007SenderType.PcdToPicc)
+          if (spyEvent.Sender == EMp007EventSender.PcdToPicc)
           {
             mp007ModulationDataOff.Add(11);
           }

@@ -166,6 +166,14 @@ namespace TelsaTra.Mp007.Factories
             Instance._processingTask = Task.Factory.StartNew(Instance.ProcessQueue, Instance._cancellationTokenSource.Token);
         }
 
+        private void TranslateSpyContract()
+        {
+            if (_translator != null)
+            {
+                _translator.DefineContract(_spyContract);
+            }
+        }
+
         private void OnStreamingCaptureMessageReceived(StreamingCaptureMessage message)
         {
             if (message.CaptureState == EStreamingCaptureState.Stopped)

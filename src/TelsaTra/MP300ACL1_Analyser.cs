@@ -1,5 +1,4 @@
 using MPModel.Tools.Enums;
-using MPModel.Tools.Conversions;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -78,7 +78,10 @@ namespace TelsaTra.Mp300Enum
         Vicinity_1_256,     //!< ISO15693 vicinity with 1 out of 256 modulation
         Vicinity_1_4,       //!< ISO15693 vicinity with 1 out of 4 modulation
         Vicinity_LowDataRate,   //!< ISO15693 vicinity low FSK data rate
-        Vicinity_HighDataRate   //!< ISO15693 vicinity high FSK data rate
+        Vicinity_HighDataRate,  //!< ISO15693 vicinity high FSK data rate
+        FeliCa_212,         //!< FeliCa data rate 212
+        FeliCa_424,         //!< FeliCa data rate 424
+        V3ASK_1696          //!< V3 ASK data rate 1696
     }
 
     /// <summary>
