@@ -319,7 +319,7 @@ namespace TelsaTra.Mp007
                 StreamOutput.Write(appendedFooter, 0, HeaderSize + LicenseFooterSize);
                 //Write the event number.
                 var evtNumberBytes = BitConverter.GetBytes(_eventNumber);
-                StreamOutput.Seek(80, SeekOrigin.Begin);
+                StreamOutput.Seek(92, SeekOrigin.Begin);
                 StreamOutput.Write(evtNumberBytes, 0, 4);
                 StreamOutput.Dispose();
                 StreamOutput = null;
@@ -329,6 +329,7 @@ namespace TelsaTra.Mp007
                 StreamInput.Dispose();
                 StreamInput = null;
             }
+            OnAnalyseTerminated();
         }
     }
 }

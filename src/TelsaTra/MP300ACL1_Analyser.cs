@@ -364,6 +364,8 @@ namespace TelsaTra {
         private void Start_DataProcessingAsync() {
 
             BackupTimer_Start();
+            // Set before the task starts, so an end record read in the meantime is not undone.
+            _isMoreData = true;
             Task processDnT = new Task(() => {
 
                 if (!_debugReadIdentity) {
@@ -371,8 +373,6 @@ namespace TelsaTra {
                     // the header. Decoding must not start before that, because dates are scaled by
                     // the timebase.
                     _rstHeaderReady.WaitOne();
-
-                    _isMoreData = true;
 
                     if (_hdr._identifier == _cfgACL1Identifier && _hdr._traceType == 1) {
                         //Start data processing
@@ -945,7 +945,7 @@ namespace TelsaTra {
             _eventsInZero++;
 
             _ctxDate += 65536;
-            _ctxDate &= 0xffff000000000000;
+            _ctxDate &= 0xffffffffffff0000;
             //do not out ixvotra_log event, it's useless
         }
 
@@ -1388,7 +1388,7 @@ namespace TelsaTra {
         /// from the context.
         /// </summary>
         private void Context_UpdateDate(byte[] evt) {
-            ulong ctxDateMask = 0xFFFF000000000000;
+            ulong ctxDateMask = 0xFFFFFFFFFFFF0000;
             ulong ctxDateNew = ((ulong)(evt[0]) << 8 | evt[1]);
             _ctxDate &= ctxDateMask;
             _ctxDate |= ctxDateNew;
