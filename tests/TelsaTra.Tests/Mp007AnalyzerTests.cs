@@ -1,0 +1,139 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using MPSDK4.DataObjects;
+using MPSDK4.Enums;
+using MPSDK4.Tools;
+using TelsaTra.Mp007;
+using TelsaTra.Mp007.Args;
+using TelsaTra.Mp007.Enums;
+using TelsaTra.Mp007.Tools;
+using Xunit;
+
+namespace TelsaTra.Tests
+{
+    public class Mp007AnalyzerTests
+    {
+        private static readonly string[] Licences = { "LICENCE1", "LICENCE2" };
+
+        private static SpyStream TypeAFrame()
+        {
+            return new SpyStream()
+                .Transition(EMp007TransitionName.FcDetectOn, 1000)
+                .Transition(EMp007TransitionName.StartFrame, 1500)
+                .Character(0x26).Character(0x52)
+                .Transition(EMp007TransitionName.StartEndFrame, 3100)
+                .EndFrame(EMp007StartEndFrameType.FrameTypeAndBitRate, (int)EMp007FrameType.AType)
+                .EndFrame(EMp007StartEndFrameType.FirstCharDate, 86000)
+                .EndFrame(EMp007StartEndFrameType.LastCharDate, 3040)
+                .EndFrame(EMp007StartEndFrameType.EndEndFrame);
+        }
+
+        /// <summary>
+        /// Does what a host does: starts the analyzer, sends the stream as small datagrams, waits for
+        /// the end of file (or reports the lost link) and stops. Returns the written file.
+        /// </summary>
+        private static byte[] Run(SpyStream stream, bool hasEndOfFile, out bool terminated)
+        {
+            var fileName = Path.GetTempFileName();
+            var analyzer = new Mp007Analyzer(new Mp007FileArgs
+            {
+                FileVersion = 1,
+                MpLogFileName = fileName,
+                Licenses = Licences,
+                MachineIdentifier = "MP007 Spy Analyzer SN 07.12.34",
+                BoardIdentifier = "B0A1C2D3E4F5",
+                ModuleIdentifier = "MP007 Spy Module"
+            });
+            var ended = false;
+            analyzer.AnalyseTerminated += (sender, e) => ended = true;
+            var blockWritten = new AutoResetEvent(false);
+            analyzer.StartAnalyze(blockWritten);
+
+            var bytes = stream.ToBytes();
+            for (var i = 0; i < bytes.Count; i += 3)
+                MpEventAggregator.Publish(new MpSpyData { Sender = EmpDevice.EmpMp007, Data = bytes.Skip(i).Take(3).ToArray() });
+
+            if (hasEndOfFile)
+            {
+                for (var i = 0; i < 100 && !Mp007Analyzer.StopSpyFound; i++)
+                    Thread.Sleep(50);
+            }
+            else
+            {
+                Assert.True(blockWritten.WaitOne(5000));
+                Thread.Sleep(1000); // nothing more arrives, as a host waits before it gives up
+                Assert.False(Mp007Analyzer.StopSpyFound);
+                analyzer.Cmd_CommunicationLost();
+            }
+            Assert.True(Mp007Analyzer.StopSpyFound);
+            analyzer.Cmd_StopRead();
+            terminated = ended;
+
+            var file = File.ReadAllBytes(fileName);
+            File.Delete(fileName);
+            return file;
+        }
+
+        private static byte[] Record(int code, int code2, long date)
+        {
+            return new[] { (byte)code, (byte)code2 }.Concat(BitConverter.GetBytes(date).Take(6)).ToArray();
+        }
+
+        [Fact]
+        public void SpyStreamBecomesMpLogFile()
+        {
+            var stream = TypeAFrame()
+                .IsoTransition(EMp007IsoTransitionName.StartChar, 5000)
+                .IsoCharacter(0x3B, 900)
+                .EndOfFile();
+
+            var file = Run(stream, true, out var terminated);
+
+            Assert.True(terminated);
+            Assert.Equal(128 + 8 * 8 + 320, file.Length);
+            Assert.Equal("MPSP", Encoding.ASCII.GetString(file, 0, 4));
+            Assert.Equal("MP007 Spy Analyzer SN 07.12.34", Encoding.ASCII.GetString(file, 8, 32).TrimEnd('\0'));
+            Assert.Equal("MP007 Spy Module", Encoding.ASCII.GetString(file, 40, 32).TrimEnd('\0'));
+            Assert.Equal(8, BitConverter.ToInt32(file, 92));
+
+            var records = file.Skip(128).Take(64).ToArray();
+            var expected = new[]
+            {
+                Record(2, 16, 5), Record(3, 16, 1000),
+                Record(0, 96, 1040), Record(0x26, 112, 2040), Record(0, 96, 2040), Record(0x52, 112, 3040),
+                Record(10, 96, 5000), Record(0x3B, 122, 5900)
+            }.SelectMany(r => r).ToArray();
+            Assert.Equal(expected, records);
+
+            var footer = file.Skip(192).ToArray();
+            Assert.Equal(new byte[] { 0x4D, 0x50, 0x53, 0x45, 0x49, 0x49, 0x01, 0x00 }, footer.Take(8));
+            Assert.Equal("M0707.12.34", Encoding.ASCII.GetString(footer, 8, 32).TrimEnd('\0'));
+            Assert.Equal("B0A1C2D3E4F5", Encoding.ASCII.GetString(footer, 40, 32).TrimEnd('\0'));
+            Assert.All(footer.Skip(128).Take(64), b => Assert.NotEqual(0, b));
+            Assert.All(footer.Skip(192), b => Assert.Equal(0, b));
+
+            // The footer is rebuilt from the records, and other records give other licence codes.
+            Assert.Equal(footer, KeepTheNewFooter.Instance.CreateNewFooter(records));
+            var otherFooter = KeepTheNewFooter.Instance.CreateNewFooter(records.Take(56).ToArray());
+            Assert.Equal(footer.Take(128), otherFooter.Take(128));
+            Assert.NotEqual(footer.Skip(128).Take(32), otherFooter.Skip(128).Take(32));
+            Assert.NotEqual(footer.Skip(160).Take(32), otherFooter.Skip(160).Take(32));
+        }
+
+        [Fact]
+        public void LostLinkEndsTheFileWithTheBlocksAlreadyWritten()
+        {
+            var stream = TypeAFrame().Transition(EMp007TransitionName.FcDetectOff, 9000);
+
+            var file = Run(stream, false, out var terminated);
+
+            Assert.True(terminated);
+            Assert.Equal(128 + 6 * 8 + 320, file.Length);
+            Assert.Equal(6, BitConverter.ToInt32(file, 92));
+            Assert.Equal(Record(0x52, 112, 3040), file.Skip(128 + 40).Take(8));
+        }
+    }
+}
