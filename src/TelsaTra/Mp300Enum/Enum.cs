@@ -57,9 +57,9 @@ namespace TelsaTra.Mp300Enum
     public enum Enum_DataRates
     {
         /// <summary>
-        /// These values are implicit, running from 0 to 17 in declaration order. PICC rates are 0
-        /// to 6, PCD A rates are 7 to 13 and vicinity rates are 14 to 17, so new members must only
-        /// be appended.
+        /// These values are implicit, running from 0 to 20 in declaration order. PICC rates are 0
+        /// to 6, PCD A rates are 7 to 13, vicinity rates are 14 to 17 and FeliCa and V3 rates 18 to
+        /// 20, so new members must only be appended.
         /// </summary>
         PICC_106,           //!< ISO14443 PICC data rate 106
         PICC_212,           //!< ISO14443 PICC data rate 212
