@@ -11,6 +11,7 @@ using TelsaTra.Mp007.Args;
 using TelsaTra.Mp007.Enums;
 using TelsaTra.Mp007.Tools;
 using Xunit;
+using static TelsaTra.Tests.SpyStream;
 
 namespace TelsaTra.Tests
 {
@@ -77,11 +78,6 @@ namespace TelsaTra.Tests
             return file;
         }
 
-        private static byte[] Record(int code, int code2, long date)
-        {
-            return new[] { (byte)code, (byte)code2 }.Concat(BitConverter.GetBytes(date).Take(6)).ToArray();
-        }
-
         [Fact]
         public void SpyStreamBecomesMpLogFile()
         {
@@ -100,12 +96,10 @@ namespace TelsaTra.Tests
             Assert.Equal(8, BitConverter.ToInt32(file, 92));
 
             var records = file.Skip(128).Take(64).ToArray();
-            var expected = new[]
-            {
+            var expected = Records(
                 Record(2, 16, 5), Record(3, 16, 1000),
                 Record(0, 96, 1040), Record(0x26, 112, 2040), Record(0, 96, 2040), Record(0x52, 112, 3040),
-                Record(10, 96, 5000), Record(0x3B, 122, 5900)
-            }.SelectMany(r => r).ToArray();
+                Record(10, 96, 5000), Record(0x3B, 122, 5900));
             Assert.Equal(expected, records);
 
             var footer = file.Skip(192).ToArray();

@@ -5,22 +5,13 @@ using TelsaTra.Mp007.Events;
 using TelsaTra.Mp007.Events.Contact;
 using TelsaTra.Mp007.Factories;
 using Xunit;
+using static TelsaTra.Tests.SpyStream;
 
 namespace TelsaTra.Tests
 {
     public class Mp007InStreamFactoryTests
     {
         private static readonly EMp007EventSender OtherSender = (EMp007EventSender)1;
-
-        private static byte[] Record(int code, int code2, long date)
-        {
-            return new[] { (byte)code, (byte)code2 }.Concat(BitConverter.GetBytes(date).Take(6)).ToArray();
-        }
-
-        private static byte[] Records(params byte[][] records)
-        {
-            return records.SelectMany(r => r).ToArray();
-        }
 
         private static byte[] ToBytes(params Mp007SpyEvent[] events)
         {

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using TelsaTra.Mp007.Enums;
@@ -81,6 +82,20 @@ namespace TelsaTra.Tests
         {
             Put((int)EMp007Header.Control, 2).Put((int)EMp007ControlType.EndOfFile, 4);
             return Put(padding, (8 - _bits.Count % 8) % 8);
+        }
+
+        /// <summary>
+        /// One MPLog record as Mp007InStreamFactory writes it: two code bytes, then the low 6 bytes
+        /// of the date.
+        /// </summary>
+        public static byte[] Record(int code, int code2, long date)
+        {
+            return new[] { (byte)code, (byte)code2 }.Concat(BitConverter.GetBytes(date).Take(6)).ToArray();
+        }
+
+        public static byte[] Records(params byte[][] records)
+        {
+            return records.SelectMany(r => r).ToArray();
         }
 
         public List<byte> ToBytes()
