@@ -60,7 +60,7 @@ namespace TelsaTra.Mp007
         {
             _analyserStopped = true;
             _eventNumber = 0;
-            StreamOutput = new FileStream(fileArgs.MpLogFileName, FileMode.OpenOrCreate);
+            StreamOutput = new FileStream(fileArgs.MpLogFileName, FileMode.Create);
             StreamInput = new MemoryStream();
             var header = CreateNewHeader(fileArgs);
             StreamOutput.Write(header, 0, HeaderSize);

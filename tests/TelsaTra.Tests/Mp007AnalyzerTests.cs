@@ -39,6 +39,7 @@ namespace TelsaTra.Tests
         private static byte[] Run(SpyStream stream, bool hasEndOfFile, out bool terminated)
         {
             var fileName = Path.GetTempFileName();
+            File.WriteAllBytes(fileName, new byte[2048]); // left from an earlier run, longer than this one
             var analyzer = new Mp007Analyzer(new Mp007FileArgs
             {
                 FileVersion = 1,
