@@ -91,7 +91,7 @@ namespace TelsaTra.Mp007.Events
         /// <returns>string</returns>
         public override string ToString()
         {
-            return string.Format("{0}[DATE:{1}]", base.ToString());
+            return base.ToString();
         }
         #endregion Methods
     }

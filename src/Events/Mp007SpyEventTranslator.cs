@@ -328,7 +328,7 @@ namespace TelsaTra.Mp007.Events
         {
             //translate interface
             var result = TranslateCurrent(1);
-            _spyEvent.Get<Mp007ContactSpyFrameEvent>().Interface = (EMp007ContactInterface) byte.Parse(result.Translation.ToString());
+            _spyEvent.Get<Mp007ContactSpyFrameEvent>().Interface = (EMp007ContactInterface) int.Parse(result.Translation.ToString());
             return result.ShouldContinue;
         }
 
@@ -528,12 +528,12 @@ namespace TelsaTra.Mp007.Events
                                         _lastIsoStartCharDate = swpSpyEvent.Date;
                                         _translatorState = EMp007TranslatorState.FrameEventFound;
                                         break;
-                                    // The return value of the info-frame read is ignored, so a
-                                    // shortfall inside it is seen only through the state it sets.
+                                    // A shortfall inside the info frame returns no event, so the
+                                    // whole transition is decoded again once more bytes come.
                                     case EMp007IsoTransitionName.TrameInfo:
                                         _translatorState = EMp007TranslatorState.FrameEventFound;
                                         //translate Info frame
-                                        TranslateIsoTransitionInfoFrame();
+                                        shouldContinue = TranslateIsoTransitionInfoFrame();
                                         break;
                                 }
                             }

@@ -84,8 +84,9 @@ namespace TelsaTra.Tests
             var date = Assert.IsType<Mp007SpyTimingEvent>(translator.Translate());
             Assert.Equal(new[] { 3, 40 }, Widths(date));
             Assert.Equal(3500, date.TimingValue);
-            Assert.Equal(EMp007StartEndFrameType.EndEndFrame,
-                Assert.IsType<Mp007SpyStartEndFrameEvent>(translator.Translate()).Type);
+            var endEndFrame = Assert.IsType<Mp007SpyStartEndFrameEvent>(translator.Translate());
+            Assert.Equal(EMp007StartEndFrameType.EndEndFrame, endEndFrame.Type);
+            Assert.EndsWith("[ENDFRAME EVENT:EndEndFrame]", new Mp007SpyEndEndFrameEvent(endEndFrame).ToString());
             Assert.Equal(EMp007TranslatorState.Completed, translator.State);
             Assert.IsType<Mp007SpyCharacterEvent>(translator.Translate());
         }
@@ -156,6 +157,23 @@ namespace TelsaTra.Tests
             var transition = Assert.IsType<Mp007SpyTransitionEvent>(translator.Translate());
             Assert.Equal(123456789, transition.Date);
             Assert.Equal(new[] { 2, 1, 1, 8, 40 }, Widths(transition));
+
+            // A contact header that ends the bytes, and an info frame cut in its value, wait too.
+            all = new SpyStream().Put((int)EMp007Header.Control, 2).Put((int)EMp007ControlType.DateRefresh, 4)
+                .IsoTransition(EMp007IsoTransitionName.TrameInfo, 4000).Put((int)EMp007IsoInfoFrame.EtuWidth, 3).Put(372, 16)
+                .ToBytes();
+            bytes = all.Take(1).ToList();
+            translator = Translator(bytes);
+            Assert.Null(translator.Translate());
+            Assert.Equal(EMp007TranslatorState.DateRefreshFound, translator.State);
+            Assert.Null(translator.Translate());
+            Assert.Equal(EMp007TranslatorState.NotEnoughSourceBits, translator.State);
+            bytes.AddRange(all.Skip(1).Take(all.Count - 2));
+            Assert.Null(translator.Translate());
+            Assert.Equal(EMp007TranslatorState.NotEnoughSourceBits, translator.State);
+            bytes.AddRange(all.Skip(all.Count - 1));
+            var info = Assert.IsType<Mp007IsoSpyTransitionInfoFrame>(translator.Translate());
+            Assert.Equal((4000, 372.0), (info.Date, info.Value));
         }
     }
 }
