@@ -34,8 +34,14 @@ namespace TelsaTra.Mp007.Streams
             _formater.Enqueue(obj);
         }
 
+        /// <summary>
+        /// Queued objects come first; then the bytes the stream was built over are read as
+        /// Mp007OutputStream writes them.
+        /// </summary>
         public T Deserialize<T>()
         {
+            if (_formater.Count == 0)
+                return (T) new BinaryFormatter().Deserialize(this);
             return (T) _formater.Dequeue();
         }
 
@@ -48,9 +54,12 @@ namespace TelsaTra.Mp007.Streams
             _formater = null;
         }
 
+        /// <summary>
+        /// The count of queued objects while there are any, else the length of the bytes.
+        /// </summary>
         public override long Length
         {
-            get { return _formater.Count; }
+            get { return _formater.Count > 0 ? _formater.Count : base.Length; }
         }
     }
 }

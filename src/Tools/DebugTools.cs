@@ -36,7 +36,7 @@ namespace TelsaTra.Mp007.Tools
 
             // When the path has no directory part, no folder is created and writes go wherever the
             // path resolves.
-            if (dir == null)
+            if (string.IsNullOrEmpty(dir))
                 return;
             
             if (!Directory.Exists(dir))

@@ -67,6 +67,19 @@ namespace TelsaTra.Tests
                 Assert.Equal(3, stream.Length);
                 ReadBack(stream);
             }
+
+            // Over the bytes that Mp007OutputStream wrote, it reads them back.
+            var path = Path.GetTempFileName();
+            using (var output = new Mp007OutputStream(path))
+                Write(output);
+            var bytes = File.ReadAllBytes(path);
+            File.Delete(path);
+            using (var stream = new Mp007InputStream(bytes))
+            {
+                Assert.Equal(bytes.Length, stream.Length);
+                ReadBack(stream);
+                Assert.Equal(stream.Length, stream.Position);
+            }
         }
 
         [Fact]
