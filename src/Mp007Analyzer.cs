@@ -239,6 +239,9 @@ namespace TelsaTra.Mp007
             _analyserStopped = false;
             _listenerResetEvent = listenerResetEvent;
             Mp007SpyEventFactory.ReinitInstance();
+            // A start after a lost link replaces the subscriptions of the earlier start.
+            _spyDataSubscriber?.Dispose();
+            _mp007SpyEventBlockSubscriber?.Dispose();
             _spyDataSubscriber = MpEventAggregator.Subscribe<MpSpyData>(OnSpyDataReceived);
             _mp007SpyEventBlockSubscriber = MpEventAggregator.Subscribe<Mp007SpyEventBlockMessage>(OnSpyEventBlockReceived);
         }
@@ -312,17 +315,23 @@ namespace TelsaTra.Mp007
             }
             if (StreamOutput != null)
             {
-                // Create new footer
-                string serialWithoutName = "M07" + _fileArgs.MachineIdentifier.Split()[4];
-                _fileArgs.MachineIdentifier = serialWithoutName;
-                var appendedFooter = CreateNewFooter(_fileArgs);
-                StreamOutput.Write(appendedFooter, 0, HeaderSize + LicenseFooterSize);
-                //Write the event number.
-                var evtNumberBytes = BitConverter.GetBytes(_eventNumber);
-                StreamOutput.Seek(92, SeekOrigin.Begin);
-                StreamOutput.Write(evtNumberBytes, 0, 4);
-                StreamOutput.Dispose();
-                StreamOutput = null;
+                try
+                {
+                    // Create new footer
+                    string serialWithoutName = "M07" + _fileArgs.MachineIdentifier.Split()[4];
+                    _fileArgs.MachineIdentifier = serialWithoutName;
+                    var appendedFooter = CreateNewFooter(_fileArgs);
+                    StreamOutput.Write(appendedFooter, 0, HeaderSize + LicenseFooterSize);
+                    //Write the event number.
+                    var evtNumberBytes = BitConverter.GetBytes(_eventNumber);
+                    StreamOutput.Seek(92, SeekOrigin.Begin);
+                    StreamOutput.Write(evtNumberBytes, 0, 4);
+                }
+                finally
+                {
+                    StreamOutput.Dispose();
+                    StreamOutput = null;
+                }
             }
             if (StreamInput != null)
             {

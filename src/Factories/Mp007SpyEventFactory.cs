@@ -50,6 +50,7 @@ namespace TelsaTra.Mp007.Factories
                 }   
             }
 
+            Messenger.Default.Unregister<StreamingCaptureMessage>(Instance);
             Messenger.Default.Register<StreamingCaptureMessage>(Instance, Instance.OnStreamingCaptureMessageReceived);
         }
 
@@ -60,6 +61,9 @@ namespace TelsaTra.Mp007.Factories
 
         public static void StopEventLostComm()
         {
+            // The processing task ends first, so it no longer changes the blocks and the next
+            // datagrams start a new one.
+            StopEventTranslation();
             lock (Instance._queueLock)
             {
                 Instance._frameQueue = new Queue<byte[]>();
@@ -178,6 +182,8 @@ namespace TelsaTra.Mp007.Factories
         {
             if (message.CaptureState == EStreamingCaptureState.Stopped)
             {
+                // The processing task ends before its translator goes; new datagrams start both again.
+                StopEventTranslation();
                 Instance._translator = null;
             }
         }

@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using GalaSoft.MvvmLight.Messaging;
+using MPModel.Messages.Scope;
 using MPSDK4.DataObjects;
 using MPSDK4.Enums;
 using MPSDK4.Tools;
@@ -32,11 +34,53 @@ namespace TelsaTra.Tests
                 .EndFrame(EMp007StartEndFrameType.EndEndFrame);
         }
 
+        private static SpyStream IsoFrameAndEndOfFile(SpyStream stream)
+        {
+            return stream
+                .IsoTransition(EMp007IsoTransitionName.StartChar, 5000)
+                .IsoCharacter(0x3B, 900)
+                .EndOfFile();
+        }
+
+        private static readonly byte[] TypeAAndIsoRecords = Records(
+            Record(2, 16, 5), Record(3, 16, 1000),
+            Record(0, 96, 1040), Record(0x26, 112, 2040), Record(0, 96, 2040), Record(0x52, 112, 3040),
+            Record(10, 96, 5000), Record(0x3B, 122, 5900));
+
         /// <summary>
-        /// Does what a host does: starts the analyzer, sends the stream as small datagrams, waits for
-        /// the end of file (or reports the lost link) and stops. Returns the written file.
+        /// Sends the stream as the device does, in small datagrams.
         /// </summary>
-        private static byte[] Run(SpyStream stream, bool hasEndOfFile, out bool terminated)
+        private static void Send(SpyStream stream)
+        {
+            var bytes = stream.ToBytes();
+            for (var i = 0; i < bytes.Count; i += 3)
+                MpEventAggregator.Publish(new MpSpyData { Sender = EmpDevice.EmpMp007, Data = bytes.Skip(i).Take(3).ToArray() });
+        }
+
+        private static void WaitForEndOfFile()
+        {
+            for (var i = 0; i < 100 && !Mp007Analyzer.StopSpyFound; i++)
+                Thread.Sleep(50);
+            Assert.True(Mp007Analyzer.StopSpyFound);
+        }
+
+        /// <summary>
+        /// Waits for a block, then for quiet, as a host waits before it gives up, and reports the lost link.
+        /// </summary>
+        private static void LoseLink(Mp007Analyzer analyzer, AutoResetEvent blockWritten)
+        {
+            Assert.True(blockWritten.WaitOne(5000));
+            Thread.Sleep(1000);
+            Assert.False(Mp007Analyzer.StopSpyFound);
+            analyzer.Cmd_CommunicationLost();
+            Assert.True(Mp007Analyzer.StopSpyFound);
+        }
+
+        /// <summary>
+        /// Does what a host does: starts the analyzer, lets the device's part run, and stops.
+        /// Returns the written file.
+        /// </summary>
+        private static byte[] Run(Action<Mp007Analyzer, AutoResetEvent> device, out bool terminated)
         {
             var fileName = Path.GetTempFileName();
             File.WriteAllBytes(fileName, new byte[2048]); // left from an earlier run, longer than this one
@@ -54,23 +98,7 @@ namespace TelsaTra.Tests
             var blockWritten = new AutoResetEvent(false);
             analyzer.StartAnalyze(blockWritten);
 
-            var bytes = stream.ToBytes();
-            for (var i = 0; i < bytes.Count; i += 3)
-                MpEventAggregator.Publish(new MpSpyData { Sender = EmpDevice.EmpMp007, Data = bytes.Skip(i).Take(3).ToArray() });
-
-            if (hasEndOfFile)
-            {
-                for (var i = 0; i < 100 && !Mp007Analyzer.StopSpyFound; i++)
-                    Thread.Sleep(50);
-            }
-            else
-            {
-                Assert.True(blockWritten.WaitOne(5000));
-                Thread.Sleep(1000); // nothing more arrives, as a host waits before it gives up
-                Assert.False(Mp007Analyzer.StopSpyFound);
-                analyzer.Cmd_CommunicationLost();
-            }
-            Assert.True(Mp007Analyzer.StopSpyFound);
+            device(analyzer, blockWritten);
             analyzer.Cmd_StopRead();
             terminated = ended;
 
@@ -82,12 +110,11 @@ namespace TelsaTra.Tests
         [Fact]
         public void SpyStreamBecomesMpLogFile()
         {
-            var stream = TypeAFrame()
-                .IsoTransition(EMp007IsoTransitionName.StartChar, 5000)
-                .IsoCharacter(0x3B, 900)
-                .EndOfFile();
-
-            var file = Run(stream, true, out var terminated);
+            var file = Run((analyzer, blockWritten) =>
+            {
+                Send(IsoFrameAndEndOfFile(TypeAFrame()));
+                WaitForEndOfFile();
+            }, out var terminated);
 
             Assert.True(terminated);
             Assert.Equal(128 + 8 * 8 + 320, file.Length);
@@ -97,11 +124,7 @@ namespace TelsaTra.Tests
             Assert.Equal(8, BitConverter.ToInt32(file, 92));
 
             var records = file.Skip(128).Take(64).ToArray();
-            var expected = Records(
-                Record(2, 16, 5), Record(3, 16, 1000),
-                Record(0, 96, 1040), Record(0x26, 112, 2040), Record(0, 96, 2040), Record(0x52, 112, 3040),
-                Record(10, 96, 5000), Record(0x3B, 122, 5900));
-            Assert.Equal(expected, records);
+            Assert.Equal(TypeAAndIsoRecords, records);
 
             var footer = file.Skip(192).ToArray();
             Assert.Equal(new byte[] { 0x4D, 0x50, 0x53, 0x45, 0x49, 0x49, 0x01, 0x00 }, footer.Take(8));
@@ -121,14 +144,43 @@ namespace TelsaTra.Tests
         [Fact]
         public void LostLinkEndsTheFileWithTheBlocksAlreadyWritten()
         {
-            var stream = TypeAFrame().Transition(EMp007TransitionName.FcDetectOff, 9000);
-
-            var file = Run(stream, false, out var terminated);
+            var file = Run((analyzer, blockWritten) =>
+            {
+                Send(TypeAFrame().Transition(EMp007TransitionName.FcDetectOff, 9000));
+                LoseLink(analyzer, blockWritten);
+            }, out var terminated);
 
             Assert.True(terminated);
             Assert.Equal(128 + 6 * 8 + 320, file.Length);
             Assert.Equal(6, BitConverter.ToInt32(file, 92));
             Assert.Equal(Record(0x52, 112, 3040), file.Skip(128 + 40).Take(8));
+        }
+
+        [Fact]
+        public void AnalysisGoesOnAfterTheCaptureStopsAndAfterAStartOnALostLink()
+        {
+            var file = Run((analyzer, blockWritten) =>
+            {
+                Send(TypeAFrame());
+                Assert.True(blockWritten.WaitOne(5000));
+                Messenger.Default.Send(new StreamingCaptureMessage { CaptureState = EStreamingCaptureState.Stopped });
+                Send(IsoFrameAndEndOfFile(new SpyStream()));
+                WaitForEndOfFile();
+            }, out _);
+            Assert.Equal(TypeAAndIsoRecords, file.Skip(128).Take(file.Length - 128 - 320));
+
+            file = Run((analyzer, blockWritten) =>
+            {
+                Send(TypeAFrame().Transition(EMp007TransitionName.FcDetectOff, 9000));
+                LoseLink(analyzer, blockWritten);
+                analyzer.StartAnalyze(blockWritten);
+                Send(IsoFrameAndEndOfFile(new SpyStream()));
+                while (blockWritten.WaitOne(1000))
+                {
+                }
+            }, out _);
+            Assert.Equal(TypeAAndIsoRecords, file.Skip(128).Take(file.Length - 128 - 320));
+            Assert.Equal(8, BitConverter.ToInt32(file, 92));
         }
     }
 }
