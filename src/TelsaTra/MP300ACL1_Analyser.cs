@@ -206,6 +206,12 @@ namespace TelsaTra {
 
             try {
                 Int32 nbDataRead = Input.EndRead(res);
+                // The input ended between records or inside a record head: it ends as at an
+                // end-of-file record.
+                if (nbDataRead == 0) {
+                    Process_Packed_Record_EOF();
+                    return;
+                }
                 _recordIdx += nbDataRead;
                 // A stream read may return fewer bytes than requested, so the 5-byte record header
                 // is filled in several reads until all 5 bytes are present.
@@ -304,6 +310,11 @@ namespace TelsaTra {
                 Cmd_StopRead();
                 return;
             }
+            // The input ended inside the header: it ends as at an end-of-file record.
+            if (nbDataRead == 0) {
+                Process_Packed_Record_EOF();
+                return;
+            }
             _headerDataIdx += nbDataRead;
             // Only a complete 128-byte header is processed. A shorter read re-issues BeginRead for
             // the remaining bytes at the current offset.
@@ -394,6 +405,7 @@ namespace TelsaTra {
         }
 
         private void BackupTimer_Start() {
+            BackupTimer_Stop();
             _tmrBackup60s = new System.Timers.Timer();
             _tmrBackup60s.Interval = 60 * 1000; //60 seconds
             _tmrBackup60s.Elapsed += BackupTimer_Elapsed;
@@ -405,6 +417,12 @@ namespace TelsaTra {
         /// </summary>
         private void BackupTimer_Elapsed(object sender, ElapsedEventArgs e) {
             Process_Packed_Record_EOF();
+        }
+        private void BackupTimer_Stop() {
+            if (_tmrBackup60s != null) {
+                _tmrBackup60s.Dispose();
+                _tmrBackup60s = null;
+            }
         }
         /// <summary>
         /// Every completed read restarts the 60-second window. Before the first header the timer
@@ -427,6 +445,11 @@ namespace TelsaTra {
             }
             catch (Exception err) {
                 Cmd_StopRead();
+                return;
+            }
+            // The input ended inside the payload: it ends as at an end-of-file record.
+            if (nbDataRead == 0) {
+                Process_Packed_Record_EOF();
                 return;
             }
 
@@ -486,6 +509,7 @@ namespace TelsaTra {
         }
 
         private void Start_Read_Record() {
+            _recordIdx = 0;
             try {
                 Input.BeginRead(_record, 0, 5, new AsyncCallback(BufferReadEnd_Packed_Record), null);
             }
@@ -553,7 +577,7 @@ namespace TelsaTra {
             _eventsInZero = 0;
             _eventsOutNo = 0;
             _ctxDate = 0;
-            _ctxTimebase = 0;
+            _ctxTimebase = _hdr._timebase;
             _ctxOutEvent = 0;
             _ctx_IsCarrierDetected = false;
 
@@ -965,7 +989,7 @@ namespace TelsaTra {
 
         private void ProcessEvent_ENV_TRIGGER_IN_ON(byte[] evt) {
             Context_UpdateDate(evt);
-            DataOut_MplogEvent(11, 0b0001, _ctxDate);
+            DataOut_MplogEvent(1, 0b1010, _ctxDate);
         }
 
         private void ProcessEvent_ENV_TRIGGER_IN_Off(byte[] evt) {
@@ -1772,6 +1796,7 @@ namespace TelsaTra {
 
 
             IsReading = false;
+            BackupTimer_Stop();
             // Both wait handles are set after reading is cleared, so a processing task or the
             // reader blocked in WaitOne wakes, sees IsReading false and leaves its loop.
             _rstNewData.Set();

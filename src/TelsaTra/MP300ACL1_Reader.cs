@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -59,8 +60,9 @@ namespace TelsaTra
                 return;
             }
 
-            // Timeout 0.5s
-            Input.ReadTimeout = 500;
+            // Timeout 0.5s, on a stream that has one
+            if (Input.CanTimeout)
+                Input.ReadTimeout = 500;
 
             // One 4096-byte buffer is reused for every read.
             byte[] tempData = new byte[1024 * 4];
@@ -71,7 +73,13 @@ namespace TelsaTra
             {
                 try
                 {
-                    Input.Read(tempData, 0, tempData.Length);
+                    // The end of the stream ends the loop.
+                    if (Input.Read(tempData, 0, tempData.Length) == 0)
+                        IsReading = false;
+                }
+                catch (TimeoutException)
+                {
+                    // No data within the timeout: keep reading.
                 }
                 catch (IOException)
                 {

@@ -55,6 +55,29 @@ namespace TelsaTra.Tests
         }
 
         /// <summary>
+        /// A device's stream: it hands over at most 3 bytes a read, after as many timeouts as set.
+        /// </summary>
+        private class DeviceStream : MemoryStream
+        {
+            public int Timeouts;
+
+            public DeviceStream(byte[] buffer) : base(buffer)
+            {
+            }
+
+            public override bool CanTimeout => true;
+
+            public override int ReadTimeout { get; set; }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (Timeouts-- > 0)
+                    throw new TimeoutException();
+                return base.Read(buffer, offset, Math.Min(count, 3));
+            }
+        }
+
+        /// <summary>
         /// Bits of a type A character, LSB first then the parity bit, at dates from the first one.
         /// </summary>
         private static IEnumerable<(int, int, int)> Bits(int one, int zero, int value, int count, int parity, int date, int data = 0)
@@ -69,7 +92,7 @@ namespace TelsaTra.Tests
         {
             var mplogFileName = Path.GetTempFileName();
             var rawFileName = Path.GetTempFileName();
-            var analyser = new MP300ACL1_Analyser(new MemoryStream(input), mplogFileName, rawFileName);
+            var analyser = new MP300ACL1_Analyser(new DeviceStream(input), mplogFileName, rawFileName);
             var ended = new ManualResetEventSlim();
             analyser.Evt_AnalyzeEnded += (sender, e) => ended.Set();
             analyser.StartAnalyzeSync();
@@ -96,24 +119,24 @@ namespace TelsaTra.Tests
         {
             var file = new Acl1File().Header();
             var input = file.Events((0x07, 100, 0), (0x15, 110, 0), (0x21, 120, 1), (0x20, 130, (1 << 8) | (0x2A << 1)),
-                (0x3B, 140, 0), (0x00, 0, 0), (0x08, 50, 0)).End();
+                (0x05, 135, 0), (0x06, 138, 0), (0x3B, 140, 0), (0x00, 0, 0), (0x08, 50, 0)).End();
 
             var (analyser, mplog, raw) = Analyse(input);
 
             Assert.Equal(file.Payloads, raw);
-            Assert.Equal(7u, analyser.EventsInNo);
+            Assert.Equal(9u, analyser.EventsInNo);
             Assert.Equal(new[] { 0x3B }, analyser.UnknownCodes);
-            Assert.Equal(128 + 8 * 8 + 320, mplog.Length);
+            Assert.Equal(128 + 10 * 8 + 320, mplog.Length);
             Assert.Equal("MPSP", Encoding.ASCII.GetString(mplog, 0, 4));
             Assert.Equal(raw.Skip(4).Take(88), mplog.Skip(4).Take(88));
-            Assert.Equal(8, BitConverter.ToInt32(mplog, 92));
+            Assert.Equal(10, BitConverter.ToInt32(mplog, 92));
             Assert.Equal(new List<(int, int, long)>
             {
                 (1, 0x000, 0), (1, 0x008, 0), // the context's starting events
                 (1, 0x001, 100), (1, 0x009, 110), (12, 0x001, 120), (6, 0x001, 120), (7, 0x1AA, 130),
-                (1, 0x000, 65586)
-            }, Events(mplog, 8));
-            var end = mplog.Skip(128 + 64).ToArray();
+                (10, 0x001, 135), (10, 0x000, 138), (1, 0x000, 65586)
+            }, Events(mplog, 10));
+            var end = mplog.Skip(128 + 80).ToArray();
             Assert.Equal("MPSEII\u0001\0", Encoding.ASCII.GetString(end, 0, 8));
             Assert.Equal(raw.Skip(8).Take(64), end.Skip(8).Take(64));
             Assert.All(end.Skip(72), b => Assert.Equal(0, b));
@@ -191,33 +214,46 @@ namespace TelsaTra.Tests
             Assert.Equal(4, BitConverter.ToInt32(mplog, 152 + 92));
         }
 
-        private class TimeoutStream : MemoryStream
+        [Fact]
+        public void InputThatEndsEarlyEndsAsAtAnEndOfFileRecord()
         {
-            public TimeoutStream(byte[] buffer) : base(buffer)
+            var file = new Acl1File().Header().Events((0x07, 100, 0), (0x08, 200, 0));
+            var whole = file.Bytes.Count;
+            file.Header();
+            foreach (var length in new[] { whole - 2, whole + 3, whole + 5 + 60 })
             {
+                var (analyser, mplog, _) = Analyse(file.Bytes.Take(length).ToArray());
+
+                var events = length == whole - 2 ? 3 : 4; // a cut event is dropped
+                Assert.Equal(128 + events * 8 + 320, mplog.Length);
+                Assert.Equal(events, BitConverter.ToInt32(mplog, 92));
+                Assert.Equal("MPSE", Encoding.ASCII.GetString(mplog, 128 + events * 8, 4));
             }
+        }
 
-            public override bool CanTimeout => true;
-
-            public override int ReadTimeout { get; set; }
+        private static void ReadToTheEnd(Stream input)
+        {
+            var reader = new MP300ACL1_Reader { Input = input };
+            reader.StartRead();
+            for (var i = 0; i < 100 && reader.IsReading; i++)
+                Thread.Sleep(20);
+            Assert.False(reader.IsReading);
+            Assert.Equal(input.Length, input.Position);
         }
 
         [Fact]
-        public void ReaderDrainsInputUntilStoppedAndStopsOnAnUnreadableStream()
+        public void ReaderReadsToTheEndThroughTimeoutsAndStopsOnAnUnreadableStream()
         {
-            var input = new TimeoutStream(new byte[10000]);
-            var reader = new MP300ACL1_Reader { Input = input };
-            reader.StartRead();
-            for (var i = 0; i < 100 && input.Position < input.Length; i++)
-                Thread.Sleep(20);
-            Assert.Equal(input.Length, input.Position);
-            Assert.True(reader.IsReading);
-            reader.Cmd_StopRead();
-            Assert.False(reader.IsReading);
+            var path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[10000]);
+            using (var file = File.OpenRead(path))
+                ReadToTheEnd(file);
+            File.Delete(path);
+            ReadToTheEnd(new DeviceStream(new byte[10000]) { Timeouts = 2 });
 
-            var closed = new TimeoutStream(new byte[10]);
+            var closed = new DeviceStream(new byte[10]);
             closed.Dispose();
-            reader = new MP300ACL1_Reader { Input = closed };
+            var reader = new MP300ACL1_Reader { Input = closed };
             reader.StartRead();
             for (var i = 0; i < 100 && reader.IsReading; i++)
                 Thread.Sleep(20);
