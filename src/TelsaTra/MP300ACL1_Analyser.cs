@@ -786,7 +786,7 @@ namespace TelsaTra {
             UInt16 evtInField_16 = (UInt16)(((ushort)((evt[0]) << 8) | evt[1]));
             UInt16 evtInDataType_14 = (UInt16)(((evt[2] & 0x03) << 8) | (evt[3] & 0xFF));
 
-            ulong ctxDateMask = 0xFFFF000000000000;
+            ulong ctxDateMask = 0xFFFFFFFFFFFF0000;
             ulong ctxDateNew = ((ulong)evt[0] << 8 | evt[1]);
             ulong ctxDate = (_ctxDate & ctxDateMask) | ctxDateNew;
 
