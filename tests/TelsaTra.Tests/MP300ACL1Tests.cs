@@ -222,7 +222,7 @@ namespace TelsaTra.Tests
             file.Header();
             foreach (var length in new[] { whole - 2, whole + 3, whole + 5 + 60 })
             {
-                var (analyser, mplog, _) = Analyse(file.Bytes.Take(length).ToArray());
+                var (_, mplog, _) = Analyse(file.Bytes.Take(length).ToArray());
 
                 var events = length == whole - 2 ? 3 : 4; // a cut event is dropped
                 Assert.Equal(128 + events * 8 + 320, mplog.Length);
