@@ -576,7 +576,7 @@ namespace TelsaTra.Mp007.Events
             var result = TranslateCurrent(8);
             if (result.ShouldContinue)
             {
-                _spyEvent = new Mp007IsoSpyCharacterEvent((Mp007SpyFrameEvent)_spyEvent.Get<Mp007ContactSpyFrameEvent>())
+                _spyEvent = new Mp007IsoSpyCharacterEvent(_spyEvent.Get<Mp007ContactSpyFrameEvent>())
                 {
                     Character = (byte)int.Parse(result.Translation.ToString()),
                 };

@@ -235,7 +235,7 @@ namespace TelsaTra {
 
             // The payload length is a 32-bit little-endian value in bytes 1 to 4 of the record.
             // For example, {type, 0x10, 0x01, 0x00, 0x00} gives 0x0110 = 272 bytes.
-            _dataBytesToRead = (((Int32)_record[4]) << 24) + (((Int32)_record[3]) << 16) + (((Int32)_record[2]) << 8) + ((Int32)_record[1]);
+            _dataBytesToRead = (_record[4] << 24) + (_record[3] << 16) + (_record[2] << 8) + _record[1];
 
             //check if last record is already read
             if (0 == _dataBytesToRead) {
@@ -711,8 +711,8 @@ namespace TelsaTra {
 
             // Two events with date 0 and codes 8 and 22 go through the normal dispatcher before
             // any stream data, so their effects are applied to the context first.
-            ProcessEvent(new Byte[] { 0, 0, (byte)(8 << 2), 0 });  //Dummy event
-            ProcessEvent(new Byte[] { 0, 0, (byte)(22 << 2), 0 });  //Dummy event
+            ProcessEvent(new Byte[] { 0, 0, 8 << 2, 0 });  //Dummy event
+            ProcessEvent(new Byte[] { 0, 0, 22 << 2, 0 });  //Dummy event
 
             // The loop keeps running after the reader stops feeding data, as long as at least one
             // whole 4-byte event remains.
@@ -791,7 +791,7 @@ namespace TelsaTra {
             ulong ctxDate = (_ctxDate & ctxDateMask) | ctxDateNew;
 
             logEvtMessage = " [" + Convert.ToString(evt[0], 2).PadLeft(8, '0') + ", " + Convert.ToString(evt[1], 2).PadLeft(8, '0') + ", " + Convert.ToString(evt[2], 2).PadLeft(8, '0') + ", " + Convert.ToString(evt[3], 2).PadLeft(8, '0') + "]  -   "
-                + ((UInt16)evtInField_16).ToString().PadLeft(9, ' ') + " - " + (evtType).ToString().PadRight(20, ' ') + " - " + evtInDataType_14 + "     _ctxDate = " + ((ctxDate * _ctxTimebase)).ToString("n0").PadLeft(16, ' ');
+                + evtInField_16.ToString().PadLeft(9, ' ') + " - " + (evtType).ToString().PadRight(20, ' ') + " - " + evtInDataType_14 + "     _ctxDate = " + ((ctxDate * _ctxTimebase)).ToString("n0").PadLeft(16, ' ');
             return logEvtMessage;
         }
 
@@ -1389,7 +1389,7 @@ namespace TelsaTra {
             // The parity error event is written before the character, and only when compatibility
             // mode is off.
             if (isParityErr && !_cfgGCLASScopeCompatibility) {//write error code, only if ccp_compatibility_ngc[0] is false
-                DataOut_MplogEvent((ushort)(0x00000), 0b1000, ctxDate);
+                DataOut_MplogEvent(0x00000, 0b1000, ctxDate);
             }
 
             // After 9 shifts, the top 9 bits hold the character. Shifting right by 7 puts the data
@@ -1506,7 +1506,7 @@ namespace TelsaTra {
                 _ctxDataRatePCD = dataRatePCD;
                 // The combined rate field keeps PCD type A rates in bits 3 and up and PICC rates
                 // in bits 0 to 2. For example, PCD 424 (2) and PICC 212 (1) give (2<<3)|1 = 0x11.
-                _ctxDataRateMaskPcd = (UInt16)(((UInt16)dataRate) << 3);
+                _ctxDataRateMaskPcd = (UInt16)(dataRate << 3);
                 DataOut_MplogEvent((ushort)(_ctxDataRateMaskPcd | _ctxDataRateMaskPicc), 0b1100, date);
             }
         }
@@ -1551,7 +1551,7 @@ namespace TelsaTra {
             if (!_ctxIsDataRatePICCSet || dataRatePICC != _ctxDataRatePICC) {
                 _ctxIsDataRatePICCSet = true;
                 _ctxDataRatePICC = dataRatePICC;
-                _ctxDataRateMaskPicc = (UInt16)(dataRate);
+                _ctxDataRateMaskPicc = dataRate;
                 DataOut_MplogEvent((ushort)(_ctxDataRateMaskPcd | _ctxDataRateMaskPicc), 0b1100, date);
             }
 
@@ -1886,9 +1886,9 @@ namespace TelsaTra {
             var str = Enumerable.Aggregate(Enumerable.Select(Enumerable.Range(0, evt.Length), i => Convert.ToString(evt[i], 2).PadLeft(8, '0')), (a, b) => a + "," + b);
 
             msg += "[" + str + "] ";
-            msg += "date=" + ((ulong)(ctxDate)*_ctxTimebase).ToString("n0");
+            msg += "date=" + (ctxDate * _ctxTimebase).ToString("n0");
             msg += " - ";
-            msg += "type=" + (Enum_MP300OutputEventTypes) (Byte) type;
+            msg += "type=" + (Enum_MP300OutputEventTypes)type;
             msg += " - ";
             string fieldStr = Convert.ToString(field_12, 2);
             msg += "field=[" + fieldStr + "] (" + field_12 + ")";
