@@ -1039,7 +1039,7 @@ namespace TelsaTra {
 
             // The dates of the last two X/Y/Z events are kept, because end of communication uses
             // the older of the two as the timestamp of a partial final byte.
-            EventProcessXyxRecordPrev();
+            EventProcessXYZRecordPrev();
         }
 
         private void ProcessEvent_ENV_X(byte[] evt) {
@@ -1056,7 +1056,7 @@ namespace TelsaTra {
                 ProcessCharA_CharFull_PcdPicc(_ctxDate, true);
             }
 
-            EventProcessXyxRecordPrev();
+            EventProcessXYZRecordPrev();
         }
 
         private void ProcessEvent_ENV_Y2(byte[] evt) {
@@ -1072,7 +1072,7 @@ namespace TelsaTra {
                 ProcessCharA_CharFull_PcdPicc(_ctxDate, true);
             }
 
-            EventProcessXyxRecordPrev();
+            EventProcessXYZRecordPrev();
         }
 
         private void ProcessEvent_ENV_Y1(byte[] evt) {
@@ -1086,7 +1086,7 @@ namespace TelsaTra {
             // character are flushed as a short byte.
             ProcessCharA_EocPCD_PcdCharA(_ctxDate);
 
-            EventProcessXyxRecordPrev();
+            EventProcessXYZRecordPrev();
         }
 
         private void ProcessEvent_ENV_COLLISION(byte[] evt) {
@@ -1402,7 +1402,7 @@ namespace TelsaTra {
             DataOut_MplogEvent((ushort)isPcdInt, 0b0110, ctxDate);
         }
 
-        private void EventProcessXyxRecordPrev() {
+        private void EventProcessXYZRecordPrev() {
             _ctxXYZSeqPrevPrev = _ctxXYZSeqPrev;
             _ctxXYZSeqPrev = _ctxDate;
         }
