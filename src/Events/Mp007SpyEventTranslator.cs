@@ -964,9 +964,7 @@ namespace TelsaTra.Mp007.Events
                                     || timingEvent.Type == EMp007StartEndFrameType.AverageEgt);
 
             //translate timing value
-            var result = TranslateTimingValue(isDurationDate);
-
-            return result;
+            return TranslateTimingValue(isDurationDate);
         }
 
         private bool TranslateTimingValue(bool isDurationDate =false)
