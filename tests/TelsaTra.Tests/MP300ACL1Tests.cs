@@ -231,13 +231,18 @@ namespace TelsaTra.Tests
             }
         }
 
-        private static void ReadToTheEnd(Stream input)
+        private static void ReadUntilTheReaderStops(Stream input)
         {
             var reader = new MP300ACL1_Reader { Input = input };
             reader.StartRead();
             for (var i = 0; i < 100 && reader.IsReading; i++)
                 Thread.Sleep(20);
             Assert.False(reader.IsReading);
+        }
+
+        private static void ReadToTheEnd(Stream input)
+        {
+            ReadUntilTheReaderStops(input);
             Assert.Equal(input.Length, input.Position);
         }
 
@@ -253,11 +258,7 @@ namespace TelsaTra.Tests
 
             var closed = new DeviceStream(new byte[10]);
             closed.Dispose();
-            var reader = new MP300ACL1_Reader { Input = closed };
-            reader.StartRead();
-            for (var i = 0; i < 100 && reader.IsReading; i++)
-                Thread.Sleep(20);
-            Assert.False(reader.IsReading);
+            ReadUntilTheReaderStops(closed);
         }
     }
 }
